@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MSPrint
+{
+    public partial class App : Application
+    {
+    }
+}
