@@ -282,6 +282,7 @@ namespace MSPrint
                         // saving keeps the template file unchanged.
                         object SaveChanges = false;
                         document.Close(ref SaveChanges, Missing.Value, Missing.Value);
+                        if (OpenForm.IsChecked == true) System.Diagnostics.Process.Start((string)FileName);
                         TextLog.Text += " – успешно завершено (" + DateTime.Now.ToString("HH:mm") + ").\r\n";
                     }
                     else
@@ -363,6 +364,7 @@ namespace MSPrint
                     Logs(PathSaveAs.Text + "\\" + f.Name + ".xlsx", "log.txt");
                     xl.SaveAs(PathSaveAs.Text + "\\" + f.Name + ".xlsx", Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Excel.XlSaveAsAccessMode.xlNoChange, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
                     xl.Close(false, Missing.Value, Missing.Value);
+                    if (OpenForm.IsChecked == true) System.Diagnostics.Process.Start(PathSaveAs.Text + "\\" + f.Name + ".xlsx");
                     TextLog_Check.Text += " – успешно завершено (" + DateTime.Now.ToString("HH:mm") + ").\r\n";
                 }
                 else
