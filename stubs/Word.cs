@@ -154,15 +154,15 @@ namespace Microsoft.Office.Interop.Word
             string text = (string)FindText;
             Regex pattern = new Regex(MatchWildcards is bool && (bool)MatchWildcards ? WildcardPattern(text) : Regex.Escape(text));
             string span = range.Text;
-            if (Replace is WdReplace && (WdReplace)Replace == WdReplace.wdReplaceAll)
-            {
-                range.Text = pattern.Replace(span, m => Replacement.Text);
-                return pattern.IsMatch(span);
-            }
             Match match = pattern.Match(span);
             if (!match.Success)
             {
                 return false;
+            }
+            if (Replace is WdReplace && (WdReplace)Replace == WdReplace.wdReplaceAll)
+            {
+                range.Text = pattern.Replace(span, m => Replacement.Text);
+                return true;
             }
             range.Start += match.Index;
             range.End = range.Start + match.Length;
