@@ -59,7 +59,7 @@ namespace MSPrint
         {
             XmlDocument doc = new XmlDocument();
             doc.Load("../conf/config.xml");
-            foreach(XmlNode note in doc.DocumentElement)
+            foreach(XmlNode note in doc.DocumentElement.SelectNodes("*"))
             {
                 // Each child element of the config root must carry "name" and "value" attributes.
                 // A repeated name throws from Dictionary.Add.
