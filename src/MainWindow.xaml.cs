@@ -80,6 +80,7 @@ namespace MSPrint
             {
                 Years.Items.Add(dr["report_year"].ToString());
             }
+            dr.Close();
             // When WorkYear is not among the years found in STAT_REPORT, no year is selected and
             // Changed loads from a folder with an empty year name.
             Years.SelectedItem = Config["WorkYear"];
@@ -101,6 +102,7 @@ namespace MSPrint
                 }
                 i++;
             }
+            dr.Close();
             MO.SelectedIndex = k;
             printAdres.Text = MSPrint.Properties.Settings.Default.YurAdres;
             printName.Text = MSPrint.Properties.Settings.Default.YurName;
@@ -265,6 +267,7 @@ namespace MSPrint
                                 // repaint while the long synchronous export runs on the UI thread.
                                 System.Windows.Forms.Application.DoEvents();
                             }
+                            dr.Close();
                         }
                         // This runs with wildcards on, so the pattern matches every remaining
                         // @(...) token. Each one is replaced with a space, which blanks any
@@ -353,6 +356,7 @@ namespace MSPrint
                             TextStatus.Content = "Формирование файла печати: " + sForm + " (" + t.Name + ":" + dr["CODE_STRING"] + ")";
                             System.Windows.Forms.Application.DoEvents();
                         }
+                        dr.Close();
                     }
                     // This is Excel's own Replace, where "?" and "*" are wildcards. It clears
                     // every leftover @(...) token on the first sheet after the data pass.
