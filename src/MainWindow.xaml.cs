@@ -295,6 +295,7 @@ namespace MSPrint
                     PrintStatus.Value++;
                 }
                 applicationW.Quit(Missing.Value, Missing.Value, Missing.Value);
+                applicationW = null;
                 TextLog.Text += "Формирование файлов печати завершено.\r\n";
                 TextLog.Text += "Файлы печати расположены: " + PathSaveAs.Text + "\r\n";
                 TextStatus.Content = "Формирование файлов печати завершено.";
@@ -303,7 +304,8 @@ namespace MSPrint
             catch (Exception ex)
             {
                 // Word is shut down on any failure so that no hidden instance is left running.
-                applicationW.Quit(Missing.Value, Missing.Value, Missing.Value);
+                applicationW?.Quit(Missing.Value, Missing.Value, Missing.Value);
+                applicationW = null;
                 TextLog.Text += ex.ToString();
                 Logs("Ошибка \"" + ex.ToString() + "\"", "log.txt");
             }
@@ -311,78 +313,94 @@ namespace MSPrint
 
         private void CheckedDoc(object sender, RoutedEventArgs e)
         {
-            string MOm = MO.SelectedItem.ToString().Trim('#').Split(' ')[0];
-            string sql;
-            Logs("запуск Excel", "log.txt");
-            applicationE = new Excel.Application();
-            FbDataReader dr;
-            PrintStatus.Value = 0;
-            PrintStatus.Maximum = FormCheck.SelectedItems.Count;
-            TextLog_Check.Text += "Начало формирования файлов печати (" + DateTime.Now.ToString("HH:mm") + ").\r\n";
-            Logs("Начало формирования файлов печати (" + DateTime.Now.ToString("HH:mm") + ").\r\n", "log.txt");
-            Logs(tempPath.FullName, "log.txt");
-            foreach (string sForm in FormCheck.SelectedItems)
+            Excel.Workbook xl = null;
+            try
             {
-                forma f = Form[Form.FindIndex(p => p.Name == sForm)];
-                TextLog_Check.Text += "Формирование файла печати \"" + f.Name + "\"";
-                Logs("Формирование файла печати \"" + f.Name + "\"", "log.txt");
-                if (File.Exists(tempPath.FullName + f.Name + ".xlsx"))
+                string MOm = MO.SelectedItem.ToString().Trim('#').Split(' ')[0];
+                string sql;
+                Logs("запуск Excel", "log.txt");
+                applicationE = new Excel.Application();
+                FbDataReader dr;
+                PrintStatus.Value = 0;
+                PrintStatus.Maximum = FormCheck.SelectedItems.Count;
+                TextLog_Check.Text += "Начало формирования файлов печати (" + DateTime.Now.ToString("HH:mm") + ").\r\n";
+                Logs("Начало формирования файлов печати (" + DateTime.Now.ToString("HH:mm") + ").\r\n", "log.txt");
+                Logs(tempPath.FullName, "log.txt");
+                foreach (string sForm in FormCheck.SelectedItems)
                 {
-                    Logs("Открытие файла печати \"" + f.Name + "\"", "log.txt");
-                    object path = tempPath.FullName + f.Name + ".xlsx";
-                    // Workbooks.Add with a path creates a new workbook based on the template, so
-                    // the template file itself is never modified.
-                    Excel.Workbook xl = applicationE.Workbooks.Add(path);
-                    foreach (tablica t in f.Tablici)
+                    forma f = Form[Form.FindIndex(p => p.Name == sForm)];
+                    TextLog_Check.Text += "Формирование файла печати \"" + f.Name + "\"";
+                    Logs("Формирование файла печати \"" + f.Name + "\"", "log.txt");
+                    if (File.Exists(tempPath.FullName + f.Name + ".xlsx"))
                     {
-                        //log
-                        Logs("Выборка данных \"" + f.Name + "\"", "log.txt");
-                        sql = "SELECT " + t.Fields.Replace(";", ", ") + ", HOSPITALS_ID, FORM_CODE, CODE_STRING";
-                            sql += " FROM MS ";
-                        sql += " WHERE HOSPITALS_ID = @hospitalId AND report_year = @reportYear AND form_code like @formCode";
-                        dr = Select(sql, DBConnection, new FbParameter("@hospitalId", MOm), new FbParameter("@reportYear", Years.SelectedItem?.ToString()), new FbParameter("@formCode", t.Name));
-                        while (dr.Read())
+                        Logs("Открытие файла печати \"" + f.Name + "\"", "log.txt");
+                        object path = tempPath.FullName + f.Name + ".xlsx";
+                        // Workbooks.Add with a path creates a new workbook based on the template, so
+                        // the template file itself is never modified.
+                        xl = applicationE.Workbooks.Add(path);
+                        foreach (tablica t in f.Tablici)
                         {
-                            for (int i = 0; i < t.FCount; i++)
+                            //log
+                            Logs("Выборка данных \"" + f.Name + "\"", "log.txt");
+                            sql = "SELECT " + t.Fields.Replace(";", ", ") + ", HOSPITALS_ID, FORM_CODE, CODE_STRING";
+                                sql += " FROM MS ";
+                            sql += " WHERE HOSPITALS_ID = @hospitalId AND report_year = @reportYear AND form_code like @formCode";
+                            dr = Select(sql, DBConnection, new FbParameter("@hospitalId", MOm), new FbParameter("@reportYear", Years.SelectedItem?.ToString()), new FbParameter("@formCode", t.Name));
+                            while (dr.Read())
                             {
-                                Logs("Поиск значения  \"" + dr["FORM_CODE"] + ":" + dr["CODE_STRING"] + ":FFLT" + i.ToString() + "\"", "log.txt");
-                                if (dr[i].ToString() != "0")
+                                for (int i = 0; i < t.FCount; i++)
                                 {
-                                    // Only the first worksheet is filled. Placeholders on other
-                                    // sheets are never replaced.
-                                    xl.Worksheets[1].Cells.Replace("@(" + dr["FORM_CODE"] + ":" + dr["CODE_STRING"] + ":FFLT" + i.ToString() + ")", dr[i].ToString());
+                                    Logs("Поиск значения  \"" + dr["FORM_CODE"] + ":" + dr["CODE_STRING"] + ":FFLT" + i.ToString() + "\"", "log.txt");
+                                    if (dr[i].ToString() != "0")
+                                    {
+                                        // Only the first worksheet is filled. Placeholders on other
+                                        // sheets are never replaced.
+                                        xl.Worksheets[1].Cells.Replace("@(" + dr["FORM_CODE"] + ":" + dr["CODE_STRING"] + ":FFLT" + i.ToString() + ")", dr[i].ToString());
+                                    }
                                 }
+                                TextStatus.Content = "Формирование файла печати: " + sForm + " (" + t.Name + ":" + dr["CODE_STRING"] + ")";
+                                System.Windows.Forms.Application.DoEvents();
                             }
-                            TextStatus.Content = "Формирование файла печати: " + sForm + " (" + t.Name + ":" + dr["CODE_STRING"] + ")";
-                            System.Windows.Forms.Application.DoEvents();
+                            dr.Close();
                         }
-                        dr.Close();
+                        // This is Excel's own Replace, where "?" and "*" are wildcards. It clears
+                        // every leftover @(...) token on the first sheet after the data pass.
+                        ReplaceText(xl, @"@(?*)", "");
+                        if (Directory.Exists(PathSaveAs.Text) == false)
+                        {
+                            Directory.CreateDirectory(PathSaveAs.Text);
+                        }
+                        Logs(PathSaveAs.Text + "\\" + f.Name + ".xlsx", "log.txt");
+                        xl.SaveAs(PathSaveAs.Text + "\\" + f.Name + ".xlsx", Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Excel.XlSaveAsAccessMode.xlNoChange, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+                        xl.Close(false, Missing.Value, Missing.Value);
+                        xl = null;
+                        if (OpenForm.IsChecked == true) System.Diagnostics.Process.Start(PathSaveAs.Text + "\\" + f.Name + ".xlsx");
+                        TextLog_Check.Text += " – успешно завершено (" + DateTime.Now.ToString("HH:mm") + ").\r\n";
                     }
-                    // This is Excel's own Replace, where "?" and "*" are wildcards. It clears
-                    // every leftover @(...) token on the first sheet after the data pass.
-                    ReplaceText(xl, @"@(?*)", "");
-                    if (Directory.Exists(PathSaveAs.Text) == false)
+                    else
                     {
-                        Directory.CreateDirectory(PathSaveAs.Text);
+                        TextLog_Check.Text += " – ошибка файл шаблона не найден.\r\n";
                     }
-                    Logs(PathSaveAs.Text + "\\" + f.Name + ".xlsx", "log.txt");
-                    xl.SaveAs(PathSaveAs.Text + "\\" + f.Name + ".xlsx", Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Excel.XlSaveAsAccessMode.xlNoChange, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
-                    xl.Close(false, Missing.Value, Missing.Value);
-                    if (OpenForm.IsChecked == true) System.Diagnostics.Process.Start(PathSaveAs.Text + "\\" + f.Name + ".xlsx");
-                    TextLog_Check.Text += " – успешно завершено (" + DateTime.Now.ToString("HH:mm") + ").\r\n";
+                    PrintStatus.Value++;
                 }
-                else
-                {
-                    TextLog_Check.Text += " – ошибка файл шаблона не найден.\r\n";
-                }
-                PrintStatus.Value++;
+                applicationE.Quit();
+                applicationE = null;
+                TextLog_Check.Text += "Формирование файлов печати завершено.\r\n";
+                TextLog_Check.Text += "Файлы печати расположены: " + PathSaveAs.Text + "\r\n";
+                TextStatus.Content = "Формирование файлов печати завершено.";
+                PrintStatus.Value = PrintStatus.Maximum;
             }
-            applicationE.Quit();
-            TextLog_Check.Text += "Формирование файлов печати завершено.\r\n";
-            TextLog_Check.Text += "Файлы печати расположены: " + PathSaveAs.Text + "\r\n";
-            TextStatus.Content = "Формирование файлов печати завершено.";
-            PrintStatus.Value = PrintStatus.Maximum;
+            catch (Exception ex)
+            {
+                // Excel and its open workbook are shut down on any failure so that no hidden
+                // instance is left running.
+                xl?.Close(false, Missing.Value, Missing.Value);
+                applicationE?.Quit();
+                applicationE = null;
+                TextLog_Check.Text += ex.ToString();
+                Logs("Ошибка \"" + ex.ToString() + "\"", "log.txt");
             }
+        }
         /// <summary>
         /// This rebuilds the form lists for the year chosen in the Years combo. Both list boxes and
         /// Form are cleared first, so reselecting a year never duplicates entries. When the year
