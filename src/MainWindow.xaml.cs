@@ -27,7 +27,7 @@ namespace MSPrint
         Word._Application applicationW;
         Excel._Application applicationE;
         Word._Document document;
-        DirectoryInfo tempPath = new DirectoryInfo("../resource/print templates/");
+        DirectoryInfo templatePath = new DirectoryInfo("../resource/print templates/");
         List<forma> Form = new List<forma>();
 
         public MainWindow()
@@ -196,7 +196,7 @@ namespace MSPrint
                 PrintStatus.Maximum = FormPrint.SelectedItems.Count;
                 TextLog.Text += "Начало формирования файлов печати (" + DateTime.Now.ToString("HH:mm") + ").\r\n";
                 Logs("Начало формирования файлов печати (" + DateTime.Now.ToString("HH:mm") + ").\r\n", "log.txt");
-                Logs(tempPath.FullName, "log.txt");
+                Logs(templatePath.FullName, "log.txt");
                 foreach (string sForm in FormPrint.SelectedItems)
                 {
                     // This assumes every selected name exists in Form. Both lists are filled
@@ -208,10 +208,10 @@ namespace MSPrint
                     // Templates are looked up as "<form name>.doc" in the year's template folder.
                     // A missing file is logged to the window and skipped without stopping the
                     // batch.
-                    if (File.Exists(tempPath.FullName + f.Name + ".doc"))
+                    if (File.Exists(templatePath.FullName + f.Name + ".doc"))
                     {
                         Logs("Открытие файла печати \"" + f.Name + "\"", "log.txt");
-                        object path = tempPath.FullName + f.Name + ".doc";
+                        object path = templatePath.FullName + f.Name + ".doc";
                         document = applicationW.Documents.Open(ref path, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
                         //map data
                         if ((range = FindText(document, "@(Year)")) != null)
@@ -325,16 +325,16 @@ namespace MSPrint
                 PrintStatus.Maximum = FormCheck.SelectedItems.Count;
                 TextLog_Check.Text += "Начало формирования файлов печати (" + DateTime.Now.ToString("HH:mm") + ").\r\n";
                 Logs("Начало формирования файлов печати (" + DateTime.Now.ToString("HH:mm") + ").\r\n", "log.txt");
-                Logs(tempPath.FullName, "log.txt");
+                Logs(templatePath.FullName, "log.txt");
                 foreach (string sForm in FormCheck.SelectedItems)
                 {
                     forma f = Form[Form.FindIndex(p => p.Name == sForm)];
                     TextLog_Check.Text += "Формирование файла печати \"" + f.Name + "\"";
                     Logs("Формирование файла печати \"" + f.Name + "\"", "log.txt");
-                    if (File.Exists(tempPath.FullName + f.Name + ".xlsx"))
+                    if (File.Exists(templatePath.FullName + f.Name + ".xlsx"))
                     {
                         Logs("Открытие файла печати \"" + f.Name + "\"", "log.txt");
-                        object path = tempPath.FullName + f.Name + ".xlsx";
+                        object path = templatePath.FullName + f.Name + ".xlsx";
                         // Workbooks.Add with a path creates a new workbook based on the template, so
                         // the template file itself is never modified.
                         xl = applicationE.Workbooks.Add(path);
@@ -411,9 +411,9 @@ namespace MSPrint
             FormPrint.Items.Clear();
             FormCheck.Items.Clear();
             Form.Clear();
-            // Templates live under a per-year folder, so tempPath is reset here each time the year
-            // changes.
-            tempPath = new DirectoryInfo("../resource/" + Years.Text + "/print templates/");
+            // Templates live under a per-year folder, so templatePath is reset here each time the
+            // year changes.
+            templatePath = new DirectoryInfo("../resource/" + Years.Text + "/print templates/");
             if (File.Exists("../resource/" + Years.Text + "/print templates/Forms.xml"))
             {
                 XmlDocument doc = new XmlDocument();
