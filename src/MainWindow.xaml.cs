@@ -152,9 +152,8 @@ namespace MSPrint
             {
                 Word.Find find = document.Sections[i].Range.Find;
                 find.Replacement.Text = stringToReplaceObj;
-                object stringToFind = stringToFindObj;
                 object replace = Word.WdReplace.wdReplaceAll;
-                object findText = stringToFind;
+                object findText = stringToFindObj;
                 object matchCase = missing;
                 object replaceWith = missing;
                 object matchWholeWord = missing;
@@ -220,11 +219,11 @@ namespace MSPrint
                         }
                         if ((range = FindText(document, "@(MO)")) != null)
                         {
-                            range.Text = printName.Text.ToString();
+                            range.Text = printName.Text;
                         }
                         if ((range = FindText(document, "@(Adres)")) != null)
                         {
-                            range.Text = printAdres.Text.ToString();
+                            range.Text = printAdres.Text;
                         }
                         foreach (tablica t in f.Tablici)
                         {
