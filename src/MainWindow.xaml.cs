@@ -185,7 +185,7 @@ namespace MSPrint
             {
                 // The combo item text has the form "#<id> <name>". Trimming "#" and taking the
                 // first space-separated token gives the id, so "#12 Hospital" yields "12".
-                string MOm = MO.SelectedItem.ToString().Trim('#').Split(' ')[0];
+                string hospitalId = MO.SelectedItem.ToString().Trim('#').Split(' ')[0];
                 string sql;
                 Logs("запуск Word", "log.txt");
                 applicationW = new Word.Application();
@@ -236,7 +236,7 @@ namespace MSPrint
                             sql = "SELECT " + t.Fields.Replace(";", ", ") + ", HOSPITALS_ID, FORM_CODE, CODE_STRING";
                                 sql += " FROM MS ";
                             sql += " WHERE HOSPITALS_ID = @hospitalId AND report_year = @reportYear AND form_code like @formCode";
-                            dr = Select(sql, DBConnection, new FbParameter("@hospitalId", MOm), new FbParameter("@reportYear", Years.SelectedItem?.ToString()), new FbParameter("@formCode", t.Name));
+                            dr = Select(sql, DBConnection, new FbParameter("@hospitalId", hospitalId), new FbParameter("@reportYear", Years.SelectedItem?.ToString()), new FbParameter("@formCode", t.Name));
                             while (dr.Read())
                             {
                                 // FCount comes from splitting Fields on ";", so it must match the
@@ -315,7 +315,7 @@ namespace MSPrint
             Excel.Workbook xl = null;
             try
             {
-                string MOm = MO.SelectedItem.ToString().Trim('#').Split(' ')[0];
+                string hospitalId = MO.SelectedItem.ToString().Trim('#').Split(' ')[0];
                 string sql;
                 Logs("запуск Excel", "log.txt");
                 applicationE = new Excel.Application();
@@ -344,7 +344,7 @@ namespace MSPrint
                             sql = "SELECT " + t.Fields.Replace(";", ", ") + ", HOSPITALS_ID, FORM_CODE, CODE_STRING";
                                 sql += " FROM MS ";
                             sql += " WHERE HOSPITALS_ID = @hospitalId AND report_year = @reportYear AND form_code like @formCode";
-                            dr = Select(sql, DBConnection, new FbParameter("@hospitalId", MOm), new FbParameter("@reportYear", Years.SelectedItem?.ToString()), new FbParameter("@formCode", t.Name));
+                            dr = Select(sql, DBConnection, new FbParameter("@hospitalId", hospitalId), new FbParameter("@reportYear", Years.SelectedItem?.ToString()), new FbParameter("@formCode", t.Name));
                             while (dr.Read())
                             {
                                 for (int i = 0; i < t.FCount; i++)
